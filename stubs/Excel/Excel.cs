@@ -101,7 +101,7 @@ namespace Microsoft.Office.Interop.Excel
         }
         public void Select()
         {
-            sheet.Select();
+            Activate();
         }
     }
 
