@@ -70,8 +70,7 @@ namespace Microsoft.Office.Interop.Excel
         }
         public object Add( object Before, object After, object Count, object Type )
         {
-            Worksheet after = After as Worksheet, before = Before as Worksheet;
-            int position = after != null ? after.sheet.Position + 1 : before != null ? before.sheet.Position : 1;
+            int position = ( (Worksheet) After ).sheet.Position + 1;   // FusionDocs adds after a sheet
             return new Worksheet( excel, book.Worksheets.Add( "Sheet" + ( book.Worksheets.Count + 1 ), position ) );
         }
     }
