@@ -39,6 +39,7 @@ namespace SqlServer
             "update _FusionDocs set DocStat = 'new rev created'\r\n" +
             "where DocStat = 'unknown' and exists ( select * from DdocTable where DOREF = DocRef )";
         static readonly byte[] Collation = { 0x09, 0x04, 0xD0, 0x00, 0x34 };
+        static readonly DateTime BaseDate = new DateTime( 1900, 1, 1 );
         readonly string connectionString;
         readonly TcpListener listener;
 
@@ -57,8 +58,9 @@ namespace SqlServer
         }
         static void Main( string[] args )
         {
-            new TdsServer( args[ 0 ], args.Length > 1 ? int.Parse( args[ 1 ] ) : 1433 ).Start();
-            Console.WriteLine( "SQL Server stand-in listening on " + ( args.Length > 1 ? args[ 1 ] : "1433" ) );
+            int port = args.Length > 1 ? int.Parse( args[ 1 ] ) : 1433;
+            new TdsServer( args[ 0 ], port ).Start();
+            Console.WriteLine( "SQL Server stand-in listening on " + port );
             Thread.Sleep( Timeout.Infinite );
         }
         public void Start()
@@ -180,7 +182,7 @@ namespace SqlServer
                     {
                         object value = values[ i ] ?? (object) DBNull.Value;
                         if( values[ i ] != null && dates.Contains( names[ i ] ) )   // SQL Server reads '' as 1900-01-01
-                            value = values[ i ] == "" ? new DateTime( 1900, 1, 1 ) : DateTime.Parse( values[ i ], CultureInfo.InvariantCulture );
+                            value = values[ i ] == "" ? BaseDate : DateTime.Parse( values[ i ], CultureInfo.InvariantCulture );
                         cmd.Parameters.Add( new SqliteParameter( names[ i ], value ) );
                     }
                     using( SqliteDataReader rdr = cmd.ExecuteReader() )
@@ -254,8 +256,7 @@ namespace SqlServer
                 }
                 else
                     w.Write( (byte) 8 );
-                w.Write( (byte) rdr.GetName( i ).Length );
-                w.Write( Encoding.Unicode.GetBytes( rdr.GetName( i ) ) );
+                Text( w, rdr.GetName( i ) );
             }
             foreach( object[] row in rows )
             {
@@ -278,7 +279,7 @@ namespace SqlServer
                     {
                         DateTime d = (DateTime) row[ i ];
                         w.Write( (byte) 8 );
-                        w.Write( ( d.Date - new DateTime( 1900, 1, 1 ) ).Days );
+                        w.Write( ( d.Date - BaseDate ).Days );
                         w.Write( (uint) ( d.TimeOfDay.Ticks * 300 / TimeSpan.TicksPerSecond ) );
                     }
                     else
