@@ -66,6 +66,8 @@ namespace FusionDocs
             string table;
             string sql;
             int count = 0;
+            if( string.IsNullOrEmpty( openFileDialog1.FileName ) )   // no file chosen
+                return 0;
             Stream fileStream = openFileDialog1.OpenFile();
             using( StreamReader inputFile = new StreamReader( fileStream ) )
             {
@@ -145,7 +147,8 @@ namespace FusionDocs
                 string check = "if exists (select * from INFORMATION_SCHEMA.TABLES where TABLE_NAME = '_FusionDocs') " +
                           "drop Table _FusionDocs";
                 ExecuteSql( check );
-                ExecuteSql( table ); // create the table
+                if( !ExecuteSql( table ) ) // create the table
+                    return 0;
 
                 inputFile.DiscardBufferedData();
                 inputFile.BaseStream.Seek( 0, SeekOrigin.Begin );  // rewind to the beginning
@@ -153,7 +156,7 @@ namespace FusionDocs
 
                 while( !inputFile.EndOfStream )
                 {
-                    line = inputFile.ReadLine();
+                    line = inputFile.ReadLine().Trim();
                     string cmd = sql;
                     string[] parts = SplitWithQuotes( line, type.Count() );
                     SqlParameter[] values = new SqlParameter[ type.Count() ];
@@ -161,14 +164,15 @@ namespace FusionDocs
                     {
                         cmd += "    ";
                         cmd += "@p" + i.ToString();
-                        values[ i ] = new SqlParameter( "@p" + i.ToString(), parts[ i ] );
+                        values[ i ] = new SqlParameter( "@p" + i.ToString(),
+                            type[ i ] == "datetime" && parts[ i ].Length == 0 ? (object) DBNull.Value : parts[ i ] );   // an empty date is null
                         if( i < type.Count() - 1 )
                             cmd += ",";
                         cmd += "\r\n";
                     }
                     cmd += ")\r\n";
-                    count++;
-                    ExecuteSql( cmd, values );
+                    if( ExecuteSql( cmd, values ) )
+                        count++;
                 }
 
                 fileStream.Close();
@@ -227,7 +231,7 @@ namespace FusionDocs
                     ptr++;
                 }
                 if( col.Length > 0 )
-                    columns[ columns.Count() - 1 ] = col;
+                    columns[ count ] = col;
                 count++;
             }
             return columns;

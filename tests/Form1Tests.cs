@@ -103,20 +103,28 @@ namespace FusionDocs.Tests
             using( Form1 form = Show() )
                 Import( form, "types", "Data Item Number,Revision,Sheet (ID),When,Mixed,Empty\r\n" +
                                        "\"A, 1\",A,1,1/2/2020,3/4/2021,\r\n" +
-                                       "B-22,A,1,,text,\r\n" );
+                                       "B-22,A,1,,text,\r\n" +
+                                       "C-3,A,7  \r\n" );
             string table = (string) Sql( "select sql from sqlite_master where name = '_FusionDocs'" );
             Assert.Contains( "[Data Item Number] varchar(4)", table );
             Assert.Contains( "[When] datetime", table );
             Assert.Contains( "[Mixed] varchar(8)", table );
             Assert.Contains( "[Empty] varchar(1)", table );
             Assert.Equal( "A, 1", Sql( "select [Data Item Number] from _FusionDocs where DocRef = 'A1'" ) );
+            Assert.Equal( DBNull.Value, Sql( "select [When] from _FusionDocs where DocRef = 'B22'" ) );
+            // a short line's last value stays in its column, without the spaces that the column's size left out
+            Assert.Equal( "7", Sql( "select [Sheet (ID)] from _FusionDocs where DocRef = 'C3'" ) );
         }
 
         [Fact]
-        public void Import_ReportsAnEmptyFile_AndAFailingStatement()
+        public void Import_ReportsNoFile_AnEmptyFile_AndAFailingStatement()
         {
             using( Form1 form = Show() )
             {
+                Assert.Empty( Click( form, "btnImport" ) );
+                Assert.Equal( "No rows processed.", form.Controls[ "lblResult" ].Text );
+                Assert.True( form.Controls[ "btnImport" ].Enabled );
+
                 Assert.Equal( new[] { "The file is empty" }, Import( form, "empty", "" ) );
                 Assert.Equal( "No rows processed.", form.Controls[ "lblResult" ].Text );
                 Assert.False( File.Exists( Path.Combine( folder, "empty.xlsx" ) ) );
@@ -126,6 +134,11 @@ namespace FusionDocs.Tests
                 Assert.EndsWith( "\r\nSQL: update _FusionDocs set DocRef = dbo.fnCompress([Data Item Number])", messages[ 0 ] );
                 Assert.Equal( "No rows processed.", form.Controls[ "lblResult" ].Text );
                 Assert.False( File.Exists( Path.Combine( folder, "nodocs.xlsx" ) ) );
+
+                // a table that can't be created gets no rows
+                messages = Import( form, "twice", "Data Item Number,Revision,Revision\r\nDOC-100,A,B\r\nDOC-200,A,A\r\n" );
+                Assert.Contains( "SQL: create table _FusionDocs", Assert.Single( messages ) );
+                Assert.Equal( "No rows processed.", form.Controls[ "lblResult" ].Text );
             }
         }
 
