@@ -1,5 +1,3 @@
-using Microsoft.Office.Interop.Excel;
-
 namespace FusionDocs
 {
     public partial class Form1
