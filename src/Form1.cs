@@ -84,8 +84,6 @@ namespace FusionDocs
                 type = new string[ names.Count() ];
                 size = new int[ names.Count() ];
 
-                int row = 1;
-
                 for( int i = 0; i < names.Count(); i++ )
                 {
                     type[ i ] = "undefined";
@@ -96,7 +94,6 @@ namespace FusionDocs
                 while( !inputFile.EndOfStream )
                 {
                     line = inputFile.ReadLine().Trim();
-                    row++;
                     string[] parts = SplitWithQuotes( line, type.Count() );
                     DateTime x;
                     for( int col = 0; col < type.Count(); col++ )
@@ -259,7 +256,7 @@ namespace FusionDocs
         }
         void CreateSpreadsheet()
         {
-            int[] colmap = new int[ 100 ];
+            int[] colmap;
             using( SqlConnection conn =
                     new SqlConnection( ConfigurationManager.ConnectionStrings[ "FusionConnectionString" ].ToString() ) )
             {
