@@ -268,9 +268,9 @@ namespace FusionDocs
                 Microsoft.Office.Interop.Excel.Application excel;
                 Microsoft.Office.Interop.Excel.Workbook workbook;
                 Microsoft.Office.Interop.Excel.Worksheet sheet;
-                object unk = Type.Missing;
+                object missing = Type.Missing;
                 excel = new Microsoft.Office.Interop.Excel.Application();
-                workbook = excel.Workbooks.Add( unk );
+                workbook = excel.Workbooks.Add( missing );
 
                 /* first worksheet for documents */
                 sheet = (Microsoft.Office.Interop.Excel.Worksheet) workbook.Worksheets[ 1 ];
@@ -331,7 +331,7 @@ namespace FusionDocs
                 rdr = cmd.ExecuteReader();
 
                 /* second worksheet for MOs */
-                workbook.Worksheets.Add( unk, sheet, System.Type.Missing, System.Type.Missing );
+                workbook.Worksheets.Add( missing, sheet, missing, missing );
                 sheet = (Microsoft.Office.Interop.Excel.Worksheet) workbook.Worksheets[ 2 ];
                 sheet.Name = "MOs";
                 for( int i = 0; i < rdr.FieldCount; i++ )
